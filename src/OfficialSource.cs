@@ -20,7 +20,7 @@ namespace IxlaLix.Launcher
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
             // With redirects off, any 3xx response fails the status check.
             http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }); http.Timeout = TimeSpan.FromMinutes(8);
-            feed = new Uri("https://api.release-feed.example/downloads/alpha-windows-" + channel + "-v1.json");
+            feed = new Uri((Environment.GetEnvironmentVariable("IXLALIX_FEED") ?? "https://api.release-feed.example/") + "downloads/alpha-windows-" + channel + "-v1.json");
         }
         public async Task<byte[]> Feed(CancellationToken token)
         {
@@ -76,6 +76,6 @@ namespace IxlaLix.Launcher
         }
         public void Dispose() { http.Dispose(); }
     }
-    internal sealed class ReleaseFile { internal string Path; internal string Hash; internal long Bytes; }
-    internal sealed class Release { internal string Version; internal string Channel; internal string Hash; internal string Notes; internal Uri Download; internal long Bytes; internal long Sequence; internal byte[] Envelope; internal List<ReleaseFile> Files; }
+    internal sealed class ReleaseFile { public string Path; public string Hash; public long Bytes; }
+    internal sealed class Release { public string Version; public string Channel; public string Hash; public string Notes; public Uri Download; public long Bytes; public long Sequence; public byte[] Envelope; public List<ReleaseFile> Files; }
 }
