@@ -1,11 +1,7 @@
 using System;
 using System.IO;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 namespace IxlaLix.Launcher {
     static class LauncherProgram {

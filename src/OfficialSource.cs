@@ -1,13 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 using System.Threading.Tasks;
 using System.Threading;
 using System.Net.Http;
-using System.Web.Script.Serialization;
 namespace IxlaLix.Launcher
 {
     internal sealed class OfficialSource : IReleaseSource, IDisposable
