@@ -29,13 +29,13 @@ namespace IxlaLix.Launcher
                 {
                     // An unknown length passes this check; the read loop below still enforces the
                     // 2 MiB cap.
-                    if (response.StatusCode != System.Net.HttpStatusCode.OK || response.Content.Headers.ContentEncoding.Count != 0 || response.Content.Headers.ContentLength > 2097152) throw new System.IO.IOException("Não foi possível consultar a versão oficial.");
-                    using (var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false)) using (var data = new System.IO.MemoryStream())
+                    if (response.StatusCode != System.Net.HttpStatusCode.OK || response.Content.Headers.ContentEncoding.Count != 0 || response.Content.Headers.ContentLength > 2097152) throw new IOException("Não foi possível consultar a versão oficial.");
+                    using (var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false)) using (var data = new MemoryStream())
                     {
                         var chunk = new byte[8192]; int count;
                         while ((count = await stream.ReadAsync(chunk, 0, chunk.Length, cancel.Token).ConfigureAwait(false)) > 0)
                         {
-                            if (data.Length + count > 2097152) throw new System.IO.InvalidDataException();
+                            if (data.Length + count > 2097152) throw new InvalidDataException();
                             data.Write(chunk, 0, count);
                         }
                         return data.ToArray();
@@ -49,24 +49,24 @@ namespace IxlaLix.Launcher
             {
                 // A missing Content-Length is also rejected, since null never equals maximum.
                 // Encoded bodies are refused so the bytes counted are the bytes stored.
-                if (response.StatusCode != System.Net.HttpStatusCode.OK || response.Content.Headers.ContentEncoding.Count != 0 || response.Content.Headers.ContentLength != maximum) throw new System.IO.IOException("O arquivo oficial não está disponível. Tente novamente.");
+                if (response.StatusCode != System.Net.HttpStatusCode.OK || response.Content.Headers.ContentEncoding.Count != 0 || response.Content.Headers.ContentLength != maximum) throw new IOException("O arquivo oficial não está disponível. Tente novamente.");
                 // CreateNew throws if the file already exists, so an earlier file is never
                 // overwritten.
                 using (var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
-                using (var output = new System.IO.FileStream(file, System.IO.FileMode.CreateNew, System.IO.FileAccess.Write, System.IO.FileShare.None, 65536, true))
+                using (var output = new FileStream(file, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, true))
                 {
                     var buffer = new byte[65536]; long total = 0; int count;
                     while ((count = await stream.ReadAsync(buffer, 0, buffer.Length, token).ConfigureAwait(false)) > 0)
                     {
                         // The limit is checked before writing, so the file never grows past
                         // maximum.
-                        total += count; if (total > maximum) throw new System.IO.InvalidDataException();
+                        total += count; if (total > maximum) throw new InvalidDataException();
                         // This may run off the UI thread because of ConfigureAwait(false).
                         await output.WriteAsync(buffer, 0, count, token).ConfigureAwait(false); progress(total);
                     }
                     // Flush(true) forces the data to disk before the length is judged. A short
                     // stream leaves a partial new file and throws.
-                    output.Flush(true); if (total != maximum) throw new System.IO.IOException("Download interrompido. A versão instalada foi preservada.");
+                    output.Flush(true); if (total != maximum) throw new IOException("Download interrompido. A versão instalada foi preservada.");
                 }
             }
         }
